@@ -34,7 +34,7 @@ namespace UniDownloads
                 DateTime lastSynk = DateTime.Parse(line);
 
                 string localFolderPath = AppDomain.CurrentDomain.BaseDirectory;
-                string ftpFolderPath = "ftp://203.0.113.10/UNIEMENS/";
+                string ftpFolderPath = Environment.GetEnvironmentVariable("UNIDOWNLOADS_FTP") ?? "ftp://203.0.113.10/UNIEMENS/";
                 string username = "<FTP_USERNAME>";
                 string password = "<FTP_PASSWORD>";
                 string zipDestinationPath = "C:\\ConTeTs\\rigacmd\\";
@@ -60,11 +60,11 @@ namespace UniDownloads
                 // Confronta le date per decidere se scaricare il file
                 if (ftpLastModified > lastSynk)
                 {
-                    string zipPath = localFolderPath + "\\" + Path.GetFileName(file);
+                    string zipPath = Path.Combine(localFolderPath, Path.GetFileName(file));
                     string zipFolder = Path.GetDirectoryName(Path.GetFullPath(zipPath));
                     // Rejects a listed name that would resolve outside the program folder, e.g.
                     // "../x.zip" or an absolute path, before anything is written to disk.
-                    if (!string.Equals(zipFolder, Path.GetFullPath(localFolderPath).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(zipFolder, Path.GetFullPath(localFolderPath).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     {
                         throw new IOException("Nome file non valido: " + file);
                     }

@@ -15,7 +15,7 @@ namespace UniDownloads
                 string line = "";
                 if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lastSynk.ini")))
                 {
-                    using (StreamWriter sw = new StreamWriter(Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lastSynk.ini"))))
+                    using (StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lastSynk.ini")))
                     {
                         // A first run with no record file gets a 1980 baseline, so any listed
                         // archive counts as newer.
